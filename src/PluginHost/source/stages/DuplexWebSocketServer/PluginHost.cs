@@ -254,7 +254,7 @@ internal class PluginHost
                 var pluginHandle = new WaitHandle[] { _closingEvent, _instance };
 
                 // Wait to closing event or instance mutex is released
-                WaitHandle.WaitAny(pluginHandle);
+                while (_closingEvent.WaitOne(100) == false && _instance.WaitOne(0) == false) { } // WaitAny with a named mutex is Windows-only
 
                 LogTrace($"WaitHandle of closing <{_closingEvent.WaitOne(0)}> or instance <{_instance.WaitOne(0)}>.");
 
