@@ -9,7 +9,6 @@ using System.IO;
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Loupedeck.Service;
@@ -31,7 +30,7 @@ var listener = new HttpListener();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();
 
-var hostStart = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "DotNet8PluginHost.dll"));
+var hostStart = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "DotNet8PluginHost.dll") } };
 hostStart.Environment["LP_ACTIONSSDK_PLUGINNAME"] = pluginName;
 hostStart.Environment["LP_ACTIONSSDK_PLUGINPATH"] = packageFolder;
 hostStart.Environment["LP_ACTIONSSDK_URI"] = $"ws://127.0.0.1:{port}/";
