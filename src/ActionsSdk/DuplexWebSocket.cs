@@ -90,6 +90,10 @@ namespace Loupedeck.Service
             var json = JsonNode.Parse(text);
             var type = (String)json["Type"];
             var name = (String)json["Name"];
+            if (type != "Request" && type != "Event")
+            {
+                return null;
+            }
             DuplexWebSocketMessageBase message = type == "Request" ? new DuplexWebSocketRequest(name) { Id = (Int32)json["Id"] } : new DuplexWebSocketEvent(name);
             foreach (var parameter in json["Parameters"]?.AsObject() ?? new JsonObject())
             {
@@ -106,10 +110,6 @@ namespace Loupedeck.Service
                 {
                     Tracer.Error(ex, $"Event '{name}' failed.");
                 }
-                return null;
-            }
-            if (type != "Request")
-            {
                 return null;
             }
 
