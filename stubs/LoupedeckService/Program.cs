@@ -57,12 +57,12 @@ var receiving = new Thread(() =>
     {
         while (true)
         {
-            var text = new StringBuilder();
+            using var received = new MemoryStream();
             WebSocketReceiveResult result;
             do
             {
                 result = socket.ReceiveAsync(buffer, CancellationToken.None).Result;
-                text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                received.Write(buffer, 0, result.Count);
             }
             while (result.EndOfMessage == false);
             if (result.MessageType == WebSocketMessageType.Close)
@@ -71,8 +71,9 @@ var receiving = new Thread(() =>
                 socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).Wait();
                 return;
             }
+            var text = Encoding.UTF8.GetString(received.ToArray()); // decoded whole: a character may span two frames
             Console.WriteLine(text);
-            var message = JsonNode.Parse(text.ToString());
+            var message = JsonNode.Parse(text);
             if ((String)message["Type"] == "Response")
             {
                 replied.Set();
