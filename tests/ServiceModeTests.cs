@@ -65,6 +65,7 @@ public class ServiceModeTests
 
         var init = JsonNode.Parse(service.Send(null, "InitConnection").Last());
         Assert.Equal("Example", (String)init["Parameters"]["PluginName"]);
+        Assert.Equal(32, ((String)init["Parameters"]["SecurityToken"])?.Length);
         Assert.Contains("Example plugin loaded.", File.ReadAllText(logFile));
 
         var list = service.Request("GetActionList")["Result"];

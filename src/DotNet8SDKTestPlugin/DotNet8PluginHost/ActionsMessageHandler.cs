@@ -13,10 +13,10 @@ class ActionsMessageHandler : DuplexWebSocketClientMessageHandler
         this._pluginLoader = pluginLoader.CheckNullArgument(nameof(pluginLoader));
     }
 
-    public void InitConnection(String pluginHostActionListMessagesVersion)
+    public void InitConnection(String securityToken)
     {
         DuplexWebSocketRequest request = this.CreateRequest("InitConnection");
-        request.Parameters["PluginHostActionListMessagesVersion"] = pluginHostActionListMessagesVersion;
+        request.Parameters["SecurityToken"] = securityToken;
         this.SendRequest(request);
     }
     
