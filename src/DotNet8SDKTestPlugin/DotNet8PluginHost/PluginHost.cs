@@ -93,8 +93,8 @@ internal class PluginHost
 
                                 if ((pluginRotateActionWithReset = (rotateAction as PluginRotateActionWithReset)) != null)
                                 {
-                                    var instance2 = new RotateResetPressAction(pluginRotateActionWithReset);
-                                    _actionsByName[instance2.Name] = instance2;
+                                    var resetAction = new RotateResetPressAction(pluginRotateActionWithReset);
+                                    _actionsByName[resetAction.Name] = resetAction;
                                 }
                             }
                             else
@@ -223,7 +223,7 @@ internal class PluginHost
 
                 _pluginPath = Environment.GetEnvironmentVariable("LP_ACTIONSSDK_PLUGINPATH");
 
-                var Uri = Environment.GetEnvironmentVariable("LP_ACTIONSSDK_URI");
+                var uri = Environment.GetEnvironmentVariable("LP_ACTIONSSDK_URI");
 
                 var wsSecurityToken = Environment.GetEnvironmentVariable("LP_ACTIONSSDK_WSSECURITYTOKEN");
 
@@ -234,7 +234,7 @@ internal class PluginHost
                     _log = new PluginLogFile(_pluginName);
                 }
 
-                if (StartWebSocketClient(Uri) == false)
+                if (StartWebSocketClient(uri) == false)
                 {
                     return;
                 }
@@ -250,8 +250,6 @@ internal class PluginHost
                 LogTrace("Resetting plugin host '" + _pluginName + "'.");
 
                 _closingEvent.Reset();
-
-                var pluginHandle = new WaitHandle[] { _closingEvent, _instance };
 
                 // Wait to closing event or instance mutex is released
                 while (_closingEvent.WaitOne(100) == false && _instance.WaitOne(0) == false) { } // WaitAny with a named mutex is Windows-only
@@ -269,7 +267,7 @@ internal class PluginHost
                     _instance.ReleaseMutex();
                 }
             }
-            LogTrace($"Leaving PluginHost Run function.");
+            LogTrace("Leaving PluginHost Run function.");
         }
         catch (Exception e)
         {
