@@ -112,8 +112,8 @@ class ActionsMessageHandler : DuplexWebSocketClientMessageHandler
     
     private DuplexWebSocketEvent CreateEvent(String eventName)
     {
-        var request = new DuplexWebSocketEvent(eventName);
-        request.Parameters["PluginName"] = this._pluginLoader.PluginName;
-        return request;
+        var message = new DuplexWebSocketEvent(eventName);
+        message.Parameters["PluginName"] = this._pluginLoader.PluginName;
+        return message;
     }
 }

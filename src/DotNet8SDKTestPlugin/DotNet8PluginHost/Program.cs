@@ -21,8 +21,8 @@ internal static class Program
                     throw new ArgumentException("Plugin.exe - Expected one single argument (file path of the plugin to load)");
                 }
 
-                String pluginFilePath = args[0];
-                pluginLoader.RunStandalone(pluginFilePath);
+                String pluginPath = args[0];
+                pluginLoader.RunStandalone(pluginPath);
             }
         }
         catch (Exception ex)
