@@ -60,7 +60,10 @@ public class ServiceModeTests
     public void ServesThePluginsActionsUntilStopPlugin()
     {
         var logFile = Path.Combine(Helpers.GetLoupedeckDataDirectory(), "Logs", "plugin_logs", "Example.log");
-        File.Delete(logFile);
+        if (File.Exists(logFile) == true) // File.Delete throws while the log folder does not exist yet
+        {
+            File.Delete(logFile);
+        }
         using var service = new Service(StandaloneTests.ExamplePackage);
 
         var init = JsonNode.Parse(service.Send(null, "InitConnection").Last());
